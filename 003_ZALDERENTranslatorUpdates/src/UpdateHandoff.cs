@@ -53,6 +53,73 @@ public sealed class BackgroundUpdates : IDisposable
 
     async Task VerifyAsync(string file, UpdateRelease release, CancellationToken ct)
     => await Task.Run(() => { UpdateCatalog.VerifyFile(file, release); WindowsPublisher.Verify(file, signing.Publisher); MsiIdentity.Verify(file,product,release.Version); },ct);
+    public async Task CheckAsync(CancellationToken ct, bool manual = false)
+    {
+        await gate.WaitAsync(ct);
+        UpdateCheckResult? previous=LastCheck;
+        try
+        {
+            LastCheck=UpdateCheckResult.Checking;Report(manual?"Checking for updates…":"Checking for updates in the background…");
+            PruneCache();
+            string body=await http.GetStringAsync(product.Feed,ct);
+            UpdateRelease? release=UpdateCatalog.Verify(body,signing.PublicKey,product,current);
+            if(release==null){Available=null;ReadyFile=null;LastCheck=UpdateCheckResult.UpToDate;Report("You're up to date.");return;}
+            Directory.CreateDirectory(DirectoryPath);
+            string file=Path.Combine(DirectoryPath,product.AssetName(release.Version));UpdateCatalog.Inside(DirectoryPath,file);UpdateCatalog.RejectLinks(file);
+            bool reused=false;
+            if(File.Exists(file))
+                try{Report("Verifying the downloaded update…");await VerifyAsync(file,release,ct);reused=true;}catch(InvalidDataException){}
+            if(!reused)
+            {
+                string temporary=Path.Combine(DirectoryPath,"download-"+Guid.NewGuid().ToString("N")+".tmp");
+                try
+                {
+                    Report($"Downloading version {release.Version}…");
+                    using(CancellationTokenSource whole=CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    {
+                        whole.CancelAfter(DownloadTimeout);
+                        using HttpResponseMessage response=await http.GetAsync(product.AssetUrl(release.Version),HttpCompletionOption.ResponseHeadersRead,whole.Token);
+                        response.EnsureSuccessStatusCode();
+                        await using Stream source=await response.Content.ReadAsStreamAsync(whole.Token);
+                        await using FileStream target=File.Create(temporary);
+                        byte[] buffer=new byte[81920];
+                        // Each read gets its own stall deadline, so a connection that stops sending
+                        // fails long before the whole download's deadline.
+                        for(int read;;)
+                        {
+                            using(CancellationTokenSource stall=CancellationTokenSource.CreateLinkedTokenSource(whole.Token))
+                            {stall.CancelAfter(DownloadStallTimeout);read=await source.ReadAsync(buffer,stall.Token);}
+                            if(read==0) break;
+                            await target.WriteAsync(buffer.AsMemory(0,read),whole.Token);
+                        }
+                    }
+                    Report("Verifying the update…");await VerifyAsync(temporary,release,ct);
+                    File.Move(temporary,file,true);
+                }
+                finally{if(File.Exists(temporary)) File.Delete(temporary);}
+            }
+            Available=release;ReadyFile=file;envelope=body;LastCheck=UpdateCheckResult.Available;
+            Report($"Version {release.Version} is ready to install.");
+        }
+        catch(OperationCanceledException) when(ct.IsCancellationRequested){LastCheck=previous;throw;}
+        catch(Exception ex)
+        {
+            LastCheck=UpdateCheckResult.Error;
+            Report(ex switch
+            {
+                InvalidDataException => "The update could not be verified. Your current version is unchanged.",
+                HttpRequestException => "We couldn't reach the update service. Please try again.",
+                OperationCanceledException => "The update download took too long. Please try again.",
+                _ => "The update could not be saved. Please try again."
+            });
+        }
+        finally{gate.Release();}
+    }
+    public async Task<bool> PrepareInstallAsync(CancellationToken ct)
+    {
+        Commit(await PrepareHandoffAsync(ct,true));
+        return true;
+    }
     public async Task<string> PrepareHandoffAsync(CancellationToken ct, bool showAfterUpdate = false)
     {
         if(ReadyFile==null || Available==null || envelope==null || !product.IsInstalled) throw new InvalidOperationException("No installed application update is ready.");
