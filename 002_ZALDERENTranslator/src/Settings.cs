@@ -63,7 +63,7 @@ public static class SettingsStore
                 text = JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("serviceUrl").GetString();
             }
         }
-        return ValidateService(text ?? "http://127.0.0.1:4318");
+        return ValidateService(string.IsNullOrWhiteSpace(text) ? "http://127.0.0.1:4318" : text);
     }
 
     public static Uri ValidateService(string text)
