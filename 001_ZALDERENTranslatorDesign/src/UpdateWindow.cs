@@ -47,7 +47,7 @@ async Task Check()
  state=UpdateCheckResult.Checking;Heading.Text="Checking for updates.";Description.Text=$"You have version {version}. Looking for the latest signed release.";
  // If a background check is already running, its status is shown instead of the generic connecting
  // text.
- Progress.Visibility=Visibility.Visible;PrimaryButton.Visibility=Visibility.Collapsed;SecondaryButton.Content="Cancel";ProgressText.Text=updates.LastCheck==UpdateCheckResult.Checking?updates.Status:"Connecting to the update service…";
+ Progress.Visibility=Visibility.Visible;PrimaryButton.Visibility=Visibility.Collapsed;SecondaryButton.Content="Cancel";SecondaryButton.Visibility=Visibility.Visible;ProgressText.Text=updates.LastCheck==UpdateCheckResult.Checking?updates.Status:"Connecting to the update service…";
  try{
   await updates.CheckAsync(lifetime.Token,true);
   if(closed)return;
@@ -89,13 +89,14 @@ async void Primary(object sender,RoutedEventArgs e)
  Progress.Visibility=Visibility.Visible;
  ProgressText.Text="Verifying the update · Changes apply after this window closes";
  bool prepared=false;
- // Any fault except cancellation counts as a failed prepare; cancellation only happens after the
- // window has closed, and the next line returns then.
+ // Any fault counts as a failed prepare, the helper's 45-second deadline included; the window's own
+ // cancellation only happens after it has closed, and the next line returns then.
  try{prepared=await updates.PrepareInstallAsync(lifetime.Token);}
- catch(Exception fault) when(fault is not OperationCanceledException){prepared=false;}
+ catch(Exception){prepared=false;}
  if(closed)return;
  preparing=false;
- if(!prepared){PresentFailure("The update could not be prepared. Your app was not changed.");return;}
+ // The buttons disabled above are enabled again, so Try again and Close can be clicked.
+ if(!prepared){PrimaryButton.IsEnabled=SecondaryButton.IsEnabled=DismissCaption.IsEnabled=true;PresentFailure("The update could not be prepared. Your app was not changed.");return;}
  // committed must be set before Close so the Closing handler does not cancel it.
  committed=true;DialogResult=true;Close();
 }
