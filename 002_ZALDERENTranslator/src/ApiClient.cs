@@ -134,7 +134,8 @@ public sealed class ApiClient : IDisposable
                 try
                 {
                     var payload = await response.Content.ReadFromJsonAsync<JsonElement>(Json, ct);
-                    if (payload.TryGetProperty("error", out var message)) error = message.GetString() ?? error;
+                    if (payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("error", out var message) &&
+                        message.ValueKind == JsonValueKind.String) error = message.GetString() ?? error;
                 }
                 catch (JsonException) { }
                 // A 401 anywhere but login means the stored session is no longer valid, so it is
