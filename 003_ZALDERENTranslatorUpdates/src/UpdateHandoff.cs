@@ -235,9 +235,9 @@ public static class MsiIdentity
         // finally.
         uint old=MsiSetInternalUI(2,IntPtr.Zero);
         try{
-            // Mode 0x1016 selects several message types for the log, and attribute 2 is the
+            // Mode 0x1016 selects several message types for the log, and attribute 1 is the
             // Windows Installer append attribute. If logging cannot start, nothing is installed.
-            if(MsiEnableLog(0x1016,log,2)!=0)throw new IOException("Cannot create the update installation log.");
+            if(MsiEnableLog(0x1016,log,1)!=0)throw new IOException("Cannot create the update installation log.");
             return MsiInstallProduct(file,InstallProperties);
         }finally{MsiEnableLog(0,null,0);MsiSetInternalUI(old,IntPtr.Zero);}
     }
