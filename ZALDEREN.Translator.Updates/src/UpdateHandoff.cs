@@ -192,12 +192,12 @@ public sealed class BackgroundUpdates : IDisposable
                     // If the runner executable can be opened exclusively, no helper is running
                     // from it. A running copy throws here and its folder is kept.
                     using(new FileStream(Path.Combine(runner,product.Exe),FileMode.Open,FileAccess.ReadWrite,FileShare.None)){}
-                    Stack<string> links=new();links.Push(runner);
+                    Stack<string> folders=new();folders.Push(runner);
                     // The whole tree is walked and any link is rejected before the recursive
                     // delete, so the delete cannot follow a link outside the cache.
-                    while(links.Count>0)foreach(string child in Directory.EnumerateFileSystemEntries(links.Pop()))
+                    while(folders.Count>0)foreach(string child in Directory.EnumerateFileSystemEntries(folders.Pop()))
                     {
-                        UpdateCatalog.RejectLinks(child);if(Directory.Exists(child)) links.Push(child);
+                        UpdateCatalog.RejectLinks(child);if(Directory.Exists(child)) folders.Push(child);
                     }
                     UpdateCatalog.Inside(DirectoryPath,runner);Directory.Delete(runner,true);
                 }catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){}
@@ -265,7 +265,7 @@ public static class MsiIdentity
             if(Read("ProductName")!=product.Name || Read("ProductVersion")!=version ||
                !Read("UpgradeCode").Trim('{','}').Equals(product.UpgradeCode,StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The installer belongs to another product or version.");
-            uint allUsers,forged;
+            uint allUsers,row;
             if(MsiDatabaseOpenView(database,"SELECT `Value` FROM `Property` WHERE `Property` = 'ALLUSERS'",out allUsers)!=0)
                 throw new InvalidDataException("Cannot verify installation scope.");
             try
@@ -273,9 +273,9 @@ public static class MsiIdentity
                 if(MsiViewExecute(allUsers,0)!=0) throw new InvalidDataException("Invalid installation scope.");
                 // Any ALLUSERS row at all is rejected, whatever its value. Only packages that
                 // never set ALLUSERS pass.
-                if(MsiViewFetch(allUsers,out forged)==0)
+                if(MsiViewFetch(allUsers,out row)==0)
                 {
-                    MsiCloseHandle(forged);throw new InvalidDataException("Automatic updates require a per-user installer.");
+                    MsiCloseHandle(row);throw new InvalidDataException("Automatic updates require a per-user installer.");
                 }
             }
             finally

@@ -9,7 +9,7 @@ using System.Windows;
 using ZALDEREN.Translator.Updates;
 using ZALDEREN.Translator.Design;
 using Microsoft.Win32;
-using forms = System.Windows.Forms;
+using Forms = System.Windows.Forms;
 
 namespace ZALDEREN.Translator;
 
@@ -18,7 +18,7 @@ public partial class App : Application
     public Preferences Preferences { get; private set; } = new();
     public ApiClient Api { get; private set; } = null!;
     private Mutex? instance;
-    private forms::NotifyIcon? tray;
+    private Forms.NotifyIcon? tray;
     private HotkeyService? hotkey;
     private MainWindow? main;
     private ResultWindow? result;
@@ -77,14 +77,14 @@ public partial class App : Application
         try { hotkey.Register(Preferences.Shortcut); registeredShortcut = Preferences.Shortcut; }
         catch (Exception ex) { main.SetMessage(ex.Message + " Change the shortcut in Preferences."); }
 
-        var menu = new forms::ContextMenuStrip();
+        var menu = new Forms.ContextMenuStrip();
         menu.Items.Add("Translate selected area", null, (_, _) => Dispatcher.Invoke(BeginCapture));
         menu.Items.Add("Open Screen Translator", null, (_, _) => Dispatcher.Invoke(() => ShowMain()));
         menu.Items.Add("Account & plan", null, (_, _) => Dispatcher.Invoke(() => ShowMain(account: true)));
         menu.Items.Add("Check for updates", null, (_, _) => Dispatcher.Invoke(CheckForUpdates));
-        menu.Items.Add(new forms::ToolStripSeparator());
+        menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add("Exit", null, (_, _) => Dispatcher.Invoke(ExitApp));
-        tray = new forms::NotifyIcon
+        tray = new Forms.NotifyIcon
         {
             Text = "ZALDEREN Screen Translator",
             Icon = CreateIcon(),
@@ -101,7 +101,7 @@ public partial class App : Application
     public void ShowMain(bool account = false)
     {
         main?.Show();
-        if (main is not null) { main.WindowState = WindowState.Normal; main.Activate(); if (account) main.AccountPageOpen(); }
+        if (main is not null) { main.WindowState = WindowState.Normal; main.Activate(); if (account) main.OpenAccountPage(); }
     }
 
     public void ApplyPreferences(Preferences preferences)
@@ -178,15 +178,15 @@ public partial class App : Application
             // the screenshot.
             await System.Threading.Tasks.Task.Delay(180);
             var capture = ScreenCapture.Take();
-            var capture_window = new CaptureWindow(capture, Preferences.Magnifier);
-            capture_window.ShowDialog();
+            var captureWindow = new CaptureWindow(capture, Preferences.Magnifier);
+            captureWindow.ShowDialog();
             // Cancelling the selection restores the main window only if it was visible before the
             // capture.
-            if (capture_window.Selection is null) { if (mainWasVisible) ShowMain(); return; }
+            if (captureWindow.Selection is null) { if (mainWasVisible) ShowMain(); return; }
             result = new ResultWindow();
             result.Show();
             result.Activate();
-            result.Translate(Api, capture_window.Selection, Preferences);
+            result.Translate(Api, captureWindow.Selection, Preferences);
         }
         catch (Exception ex)
         {
@@ -223,8 +223,8 @@ public partial class App : Application
 
     private static Icon CreateIcon()
     {
-        var icon_info = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/ZALDEREN.Translator.Design;component/Assets/Translator.ico"))!;
-        using var source = icon_info.Stream;
+        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/ZALDEREN.Translator.Design;component/Assets/Translator.ico"))!;
+        using var source = resource.Stream;
         using var icon = new Icon(source, 32, 32);
         // The clone is returned because the loaded icon and its stream are disposed when this
         // method returns.

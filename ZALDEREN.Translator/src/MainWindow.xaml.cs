@@ -77,8 +77,8 @@ public partial class MainWindow : Window
  }
  void ShowTranslate(object? sender, RoutedEventArgs e) => Navigate(Controller.Preferences.SetupComplete ? (account?.Allowed == true ? TranslatePage : AccountPage) : SetupPage);
  void ShowSettings(object? sender, RoutedEventArgs e) { LoadPreferences(); Navigate(SettingsPage); _ = LoadModels(); }
- void ShowAccount(object? sender, RoutedEventArgs e) => AccountPageOpen();
- public void AccountPageOpen() { Navigate(AccountPage); _ = Refresh(); }
+ void ShowAccount(object? sender, RoutedEventArgs e) => OpenAccountPage();
+ public void OpenAccountPage() { Navigate(AccountPage); _ = Refresh(); }
  void Capture(object? sender, RoutedEventArgs e) => Controller.BeginCapture();
  void RecordShortcut(object sender, KeyEventArgs e)
  {

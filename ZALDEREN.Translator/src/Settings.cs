@@ -112,17 +112,17 @@ public static class Shortcut
         {
             return false;
         }
-        var key_text = parts[^1];
+        var keyText = parts[^1];
         // A bare digit "5" is turned into the Key name "D5".
-        if (key_text.Length == 1 && char.IsDigit(key_text[0]))
+        if (keyText.Length == 1 && char.IsDigit(keyText[0]))
         {
-            key_text = "D" + key_text;
+            keyText = "D" + keyText;
         }
-        if (!Enum.TryParse<System.Windows.Input.Key>(key_text, true, out var value2) || value2 is not (>= System.Windows.Input.Key.A and <= System.Windows.Input.Key.Z or >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 or >= System.Windows.Input.Key.F1 and <= System.Windows.Input.Key.F11))
+        if (!Enum.TryParse<System.Windows.Input.Key>(keyText, true, out var parsedKey) || parsedKey is not (>= System.Windows.Input.Key.A and <= System.Windows.Input.Key.Z or >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 or >= System.Windows.Input.Key.F1 and <= System.Windows.Input.Key.F11))
         {
             return false;
         }
-        key = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(value2);
+        key = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(parsedKey);
         var output = new List<string>();
         if ((modifiers & 2) != 0)
         {
@@ -138,7 +138,7 @@ public static class Shortcut
         }
         // Display is canonical, always ordered Ctrl, Alt, Shift, with digit keys shown without the
         // "D"; "shift+ctrl+5" becomes "Ctrl+Shift+5".
-        output.Add(value2 is >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 ? value2.ToString()[1..] : value2.ToString());
+        output.Add(parsedKey is >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 ? parsedKey.ToString()[1..] : parsedKey.ToString());
         display = string.Join("+", output);
         return true;
     }
