@@ -25,7 +25,7 @@ public partial class App : Application
     private bool selecting;
     private string? registeredShortcut;
     private BackgroundUpdates? updates;
-    private readonly System.Threading.CancellationTokenSource updateLifetime = new();
+    private readonly CancellationTokenSource updateLifetime = new();
     private System.Windows.Threading.DispatcherTimer? updateTimer;
     private DateTimeOffset lastUpdateCheck;
     private bool maintainingUpdate, installingUpdate;
@@ -65,7 +65,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(ex.Message, "ZALDEREN Screen Translator");
+            MessageBox.Show(ex.Message, "ZALDEREN Screen Translator");
             Shutdown();
             return;
         }
@@ -176,7 +176,7 @@ public partial class App : Application
             main?.Hide();
             // Gives the hidden main and result windows time to leave the screen so they are not in
             // the screenshot.
-            await System.Threading.Tasks.Task.Delay(180);
+            await Task.Delay(180);
             var capture = ScreenCapture.Take();
             var captureWindow = new CaptureWindow(capture, Preferences.Magnifier);
             captureWindow.ShowDialog();
@@ -223,7 +223,7 @@ public partial class App : Application
 
     private static Icon CreateIcon()
     {
-        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/ZALDEREN.Translator.Design;component/Assets/Translator.ico"))!;
+        var resource = Application.GetResourceStream(new Uri("pack://application:,,,/ZALDEREN.Translator.Design;component/Assets/Translator.ico"))!;
         using var source = resource.Stream;
         using var icon = new Icon(source, 32, 32);
         // The clone is returned because the loaded icon and its stream are disposed when this
@@ -249,7 +249,7 @@ public partial class App : Application
         selecting || result?.IsVisible == true || main?.OwnedWindows.Count > 0 || System.Windows.Interop.ComponentDispatcher.IsThreadModal,
         main?.BlocksAutomaticUpdate ?? true, main?.IsActive ?? false, WindowsIdle.Duration());
 
-    private async System.Threading.Tasks.Task MaintainUpdates()
+    private async Task MaintainUpdates()
     {
         // A 15-second tick can fire while the previous pass is still awaiting; these flags stop
         // passes from overlapping or running during an install or manual update.
@@ -288,7 +288,7 @@ public partial class App : Application
         ShowMain();
         if (updates is null)
         {
-            System.Windows.MessageBox.Show(main, "Install Screen Translator to enable signed app updates.", "Screen Translator updates",
+            MessageBox.Show(main, "Install Screen Translator to enable signed app updates.", "Screen Translator updates",
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Windows.Input;
 
 namespace ZALDEREN.Translator;
 
@@ -118,11 +119,11 @@ public static class Shortcut
         {
             keyText = "D" + keyText;
         }
-        if (!Enum.TryParse<System.Windows.Input.Key>(keyText, true, out var parsedKey) || parsedKey is not (>= System.Windows.Input.Key.A and <= System.Windows.Input.Key.Z or >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 or >= System.Windows.Input.Key.F1 and <= System.Windows.Input.Key.F11))
+        if (!Enum.TryParse<Key>(keyText, true, out var parsedKey) || parsedKey is not (>= Key.A and <= Key.Z or >= Key.D0 and <= Key.D9 or >= Key.F1 and <= Key.F11))
         {
             return false;
         }
-        key = (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(parsedKey);
+        key = (uint)KeyInterop.VirtualKeyFromKey(parsedKey);
         var output = new List<string>();
         if ((modifiers & 2) != 0)
         {
@@ -138,7 +139,7 @@ public static class Shortcut
         }
         // Display is canonical, always ordered Ctrl, Alt, Shift, with digit keys shown without the
         // "D"; "shift+ctrl+5" becomes "Ctrl+Shift+5".
-        output.Add(parsedKey is >= System.Windows.Input.Key.D0 and <= System.Windows.Input.Key.D9 ? parsedKey.ToString()[1..] : parsedKey.ToString());
+        output.Add(parsedKey is >= Key.D0 and <= Key.D9 ? parsedKey.ToString()[1..] : parsedKey.ToString());
         display = string.Join("+", output);
         return true;
     }
